@@ -14,6 +14,10 @@ using System;
 using Il2CppPhoton.Client;
 using Utils = MelonLoader.Utils;
 using AirframeAPI.Extensions;
+using AirframeAPI;
+
+[assembly: MelonInfo(typeof(AirframeAPI_Core), BuildInfo.Name, BuildInfo.Version, BuildInfo.Author, BuildInfo.DownloadUrl)]
+[assembly: AirframeModTags(typeof(AirframeAPI_Core), ModTags.CanJoinVanilla)]
 
 namespace AirframeAPI
 {

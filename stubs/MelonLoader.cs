@@ -122,10 +122,6 @@ namespace MelonLoader
         {
             // Without entries, nothing in the table is applied.
             File.ReadAllText(_filePath);
-            if (printmsg)
-            {
-                Console.WriteLine($"[{_identifier}] Loaded {_filePath}");
-            }
         }
 
         public void SaveToFile()
