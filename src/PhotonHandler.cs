@@ -124,12 +124,12 @@ namespace AirframeAPI
                     {
                         Logger.Msg($"Installing {nameof(AirframeAPI)} to {room.Name}");
 
-                        // IS_PRIVATE_GAME is true whenever at least one required mod is listed.
-                        // For example, zero required mods gives false and one gives true.
+                        // IS_PRIVATE_GAME is true when the room is actually private or lists at
+                        // least one required mod, so clients without the mod don't see it open.
                         var customProperties = new PhotonHashtable()
                         {
                             [nameof(AirframeAPI)] = LastRoomInfo.ToHashtable(),
-                            ["IS_PRIVATE_GAME"] = LastRoomInfo.RequiredMods.Count() > 0
+                            ["IS_PRIVATE_GAME"] = LastRoomInfo.IsActuallyPrivate || LastRoomInfo.RequiredMods.Count() > 0
                         };
 
                         // Photon only sends lobby-listed custom properties in room lists. Without

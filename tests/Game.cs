@@ -14,7 +14,7 @@ using Xunit;
 // The mod's state is static, as in the game: the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 [assembly: MelonInfo(typeof(AirframeAPI.Tests.ExplorerMod), "UnityExplorer", "4.9.0", "tests")]
-[assembly: AirframeModTags(typeof(AirframeAPI.Tests.ExplorerMod), ModTags.IsRequiredToJoin, VersionPreference.Newer)]
+[assembly: AirframeModTags(typeof(MelonMod), ModTags.CanJoinVanilla, VersionPreference.Newer)]
 
 namespace AirframeAPI.Tests
 {

@@ -33,6 +33,15 @@ namespace AirframeAPI.Tests
             // UnityExplorer's manual tags replace its attribute's; the attribute's version preference stays.
             Assert.Contains(mods, mod => mod.Name == "UnityExplorer" && mod.Tags == ModTags.IsLocalClientOnly && mod.VersionPreference == VersionPreference.Newer);
         }
+
+        [Fact]
+        public void AnAttributeForABaseTypeTagsTheMelon()
+        {
+            var melon = Game.Melon<PlainMod>("BaseTyped");
+            melon.Register();
+            Game.Core.OnLateInitializeMelon();
+            Assert.Contains(RegistrationAPI.RegisteredMods, mod => mod.Melon == melon && mod.Tags == ModTags.CanJoinVanilla && mod.VersionPreference == VersionPreference.Newer);
+        }
     }
 
     public class RegistrationTests
@@ -148,6 +157,19 @@ namespace AirframeAPI.Tests
 
             client.LocalPlayer.IsMasterClient = false;
             Assert.False(JoinPublishes(controller, Game.EnterRoom(client, 11)));
+        }
+
+        [Fact]
+        public void APrivateRoomWithoutRequiredModsIsPublishedPrivate()
+        {
+            var (client, controller) = Game.Connect();
+            client.LocalPlayer.IsMasterClient = true;
+            var room = Game.EnterRoom(client, 51, isPrivate: true);
+            controller.OnCreatedRoom();
+
+            Assert.Empty(RegistrationAPI.GetRequiredToJoinMods());
+            Assert.True(JoinPublishes(controller, room));
+            Assert.True(room.CustomProperties["IS_PRIVATE_GAME"].Unbox<bool>());
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace AirframeAPI.Registration
 {
     /// <summary>
     /// Declared on the assembly. RegisterAttributeBasedMelons matches MelonType against the melon's
-    /// exact runtime type, not a base type.
+    /// runtime type or one of its base types.
     /// </summary>
     [AttributeUsage(AttributeTargets.Assembly)]
     public class AirframeModTagsAttribute:Attribute
@@ -276,7 +276,7 @@ namespace AirframeAPI.Registration
                 VersionPreference versionPreference = VersionPreference.Same;
 
                 var melonTagAttribute =  tagAttributes
-                    .FirstOrDefault(attr => attr.MelonType == melon.GetType(),null);
+                    .FirstOrDefault(attr => attr.MelonType.IsAssignableFrom(melon.GetType()),null);
                 
 
                 if (melonTagAttribute != null)
