@@ -23,6 +23,15 @@ namespace Il2CppPhoton.Client
             set => _entries[key] = value;
         }
 
+        /// <summary>
+        /// Sets each entry of the other table here, as a client merges properties it sets.
+        /// </summary>
+        internal bool Merge(PhotonHashtable other)
+        {
+            foreach (var entry in other) _entries[entry.Key] = entry.Value;
+            return true;
+        }
+
         public bool ContainsKey(Il2CppSystem.Object key) => _entries.ContainsKey(key);
         public bool TryGetValue(Il2CppSystem.Object key, out Il2CppSystem.Object value) => _entries.TryGetValue(key, out value);
 
@@ -83,11 +92,7 @@ namespace Il2CppPhoton.Realtime
 
         public void SetPropertiesListedInLobby(Il2CppStringArray lobbyProps) => PropertiesListedInLobby = lobbyProps;
 
-        public bool SetCustomProperties(PhotonHashtable propertiesToSet)
-        {
-            foreach (var entry in propertiesToSet) CustomProperties[entry.Key] = entry.Value;
-            return true;
-        }
+        public bool SetCustomProperties(PhotonHashtable propertiesToSet) => CustomProperties.Merge(propertiesToSet);
     }
 
     public class Player
@@ -95,10 +100,6 @@ namespace Il2CppPhoton.Realtime
         public bool IsMasterClient { get; set; }
         public PhotonHashtable CustomProperties { get; } = new();
 
-        public bool SetCustomProperties(PhotonHashtable propertiesToSet)
-        {
-            foreach (var entry in propertiesToSet) CustomProperties[entry.Key] = entry.Value;
-            return true;
-        }
+        public bool SetCustomProperties(PhotonHashtable propertiesToSet) => CustomProperties.Merge(propertiesToSet);
     }
 }
