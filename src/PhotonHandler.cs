@@ -91,7 +91,7 @@ namespace AirframeAPI
             {
                 var hashtable = rawHashtable.TryCast<PhotonHashtable>();
 
-                if (hashtable is not null and var _
+                if (hashtable is not null
                     && RoomRegistrationInfo.TryParseFromHashtable(hashtable, out var info))
                 {
                     LastRoomInfo = info;
@@ -120,7 +120,7 @@ namespace AirframeAPI
             {
                 if(room.CustomProperties.GetIntOrZero("ROOM_CODE_INT") == LastRoomCode)
                 {
-                    if (LastRoomInfo is not null and var _)
+                    if (LastRoomInfo is not null)
                     {
                         Logger.Msg($"Installing {nameof(AirframeAPI)} to {room.Name}");
 
